@@ -22,6 +22,8 @@ public static class UpdateManager
     public static UpdateState CurrentState { get; private set; } = UpdateState.Idle;
     public static string? RemoteVersion { get; private set; }
     public static string? ErrorMessage { get; private set; }
+    // Dirección base del servidor de updates
+    public static string ServerUrl { get; set; } = "https://updates.example/";
 
     public static async Task CheckForUpdatesAsync()
     {
@@ -34,7 +36,7 @@ public static class UpdateManager
 
             using var client = new HttpClient();
             // Cache busting for version.json
-            string json = await client.GetStringAsync($"https://updates.example/version.json?t={Guid.NewGuid()}");
+            string json = await client.GetStringAsync($"{ServerUrl}version.json?t={Guid.NewGuid()}");
             
             using var doc = JsonDocument.Parse(json);
             string? remoteVersionStr = doc.RootElement.GetProperty("version").GetString();
@@ -74,7 +76,7 @@ public static class UpdateManager
             string tempFile = Path.Combine(Path.GetTempPath(), $"setup_SuperInput_{Guid.NewGuid():N}.exe");
             
             using var client = new HttpClient();
-            using var response = await client.GetAsync($"https://updates.example/setup.exe?t={Guid.NewGuid()}");
+            using var response = await client.GetAsync($"{ServerUrl}setup.exe?t={Guid.NewGuid()}");
             response.EnsureSuccessStatusCode();
 
             using (var fs = new FileStream(tempFile, FileMode.Create, FileAccess.Write, FileShare.None))
